@@ -47,6 +47,29 @@ public class FlexibleNullableIntConverter : JsonConverter<int?>
     }
 }
 
+/// <summary>
+/// The same rules as FlexibleNullableIntConverter for non-nullable ints: empty, non-numeric or null
+/// values become 0.
+/// </summary>
+public class FlexibleIntConverter : JsonConverter<int>
+{
+    public override int Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+    {
+        if (reader.TokenType == JsonTokenType.String)
+            return int.TryParse(reader.GetString(), out int result) ? result : 0;
+
+        if (reader.TokenType == JsonTokenType.Number)
+            return reader.GetInt32();
+
+        return 0;
+    }
+
+    public override void Write(Utf8JsonWriter writer, int value, JsonSerializerOptions options)
+    {
+        writer.WriteNumberValue(value);
+    }
+}
+
 public class AppVersionCheckResult
 {
     [JsonPropertyName("userId")]

@@ -3,6 +3,27 @@ using System.Text.Json.Serialization;
 namespace GeekMovies.Models;
 
 /// <summary>
+/// A page of movies: category, search, actor, favourites and history replies.
+/// </summary>
+public class CategoryResponse
+{
+    [JsonPropertyName("news")]
+    public List<NewsItem> News { get; set; } = new();
+
+    [JsonPropertyName("pagination")]
+    public Pagination Pagination { get; set; } = new();
+}
+
+/// <summary>
+/// The home page's movies.
+/// </summary>
+public class MainResponse
+{
+    [JsonPropertyName("news")]
+    public List<NewsItem> News { get; set; } = new();
+}
+
+/// <summary>
 /// Server paging data; FlexibleIntConverter lets these fields arrive as numbers or strings.
 /// </summary>
 public class Pagination
@@ -50,4 +71,19 @@ public class RegisterUserResponse
 
     [JsonPropertyName("iframe")]
     public bool Iframe { get; set; }
+}
+
+public class FavoriteActionRequest
+{
+    [JsonPropertyName("user_id")]
+    public int UserId { get; set; }
+
+    [JsonPropertyName("movie_id")]
+    public int MovieId { get; set; }
+}
+
+public class FavoriteActionResponse
+{
+    [JsonPropertyName("success")]
+    public bool Success { get; set; }
 }

@@ -18,17 +18,24 @@ public class ApiService
     private readonly HttpClient _pcHttpClient;
     private readonly JsonSerializerOptions _jsonOptions;
 
+    /// <summary>
+    /// The server's base address; the GEEKMOVIES_API_URL environment variable points it elsewhere,
+    /// such as at the stand-in.
+    /// </summary>
+    public static string BaseUrl =>
+        Environment.GetEnvironmentVariable("GEEKMOVIES_API_URL") ?? "https://moviecatalog.example/api/dle/";
+
     public ApiService()
     {
         _httpClient = new HttpClient
         {
-            BaseAddress = new Uri("https://moviecatalog.example/api/dle/"),
+            BaseAddress = new Uri(BaseUrl),
             Timeout = TimeSpan.FromSeconds(30)
         };
 
         _pcHttpClient = new HttpClient
         {
-            BaseAddress = new Uri("https://moviecatalog.example/api/dle/pc/"),
+            BaseAddress = new Uri(new Uri(BaseUrl), "pc/"),
             Timeout = TimeSpan.FromSeconds(30)
         };
 
