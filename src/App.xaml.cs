@@ -37,7 +37,6 @@ public partial class App : Application
         var services = new ServiceCollection();
         services.AddSingleton<ApiService>();
         services.AddSingleton<AppConfig>();
-        services.AddSingleton<SearchHistoryStore>();
         services.AddSingleton<UserSessionManager>();
         services.AddSingleton<UpdateService>();
         services.AddSingleton<MainWindow>();

@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
 using GeekMovies.Services;
 using Xunit;
 
@@ -9,11 +11,24 @@ using Xunit;
 
 namespace GeekMovies.Tests;
 
+internal static class WindowsRuntimeOffWindows
+{
+    /// <summary>
+    /// UserSessionManager's Windows.Storage calls fail here and are caught, but CsWinRT's module
+    /// object throws the same DllNotFoundException again from its finalizer, which would end the test
+    /// host; only that exception is let pass.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void IgnoreWinRtFinalizer() =>
+        ExceptionHandling.SetUnhandledExceptionHandler(e =>
+            e is DllNotFoundException && e.StackTrace?.Contains("WinRT.WinRTModule.Finalize") == true);
+}
+
 /// <summary>
 /// Starts the catalogue stand-in on a free loopback port with the given settings, and keeps the
 /// files that the services write (history, installer) in a folder of its own.
 /// </summary>
-public sealed class StandIn : IDisposable
+public class StandIn : IDisposable
 {
     private readonly Process _process;
 
