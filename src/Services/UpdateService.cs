@@ -56,7 +56,8 @@ public class UpdateService
     {
         try
         {
-            var version = _latestVersion ?? (await CheckForUpdatesAsync()).LatestVersion;
+            // The dialog that starts the download was opened from a check, which set the version.
+            var version = _latestVersion ?? "";
             var installerPath = Path.Combine(Path.GetTempPath(), $"GeekMovies-Setup-{version}.exe");
 
             using (var response = await _httpClient.GetAsync(

@@ -94,8 +94,8 @@ namespace GeekMovies.Views
         /// <summary>
         /// Keeps the menu highlight in step with pages reached other than through the menu. Indices
         /// follow the MenuItems order in the XAML: 0 is home, 1 is the "Каталог" group, 2 is
-        /// favourites and 3 is search; history is footer item 0. CategoryPage has no branch here, so the current selection
-        /// stays.
+        /// favourites and 3 is search; history is footer item 0. CategoryPage has no branch here, so
+        /// the current selection stays.
         /// </summary>
         private void MainFrame_Navigated(object sender, NavigationEventArgs e)
         {
