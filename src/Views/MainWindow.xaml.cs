@@ -25,6 +25,11 @@ namespace GeekMovies.Views
         /// selection as the user chose it. It is cleared again on the next Navigated event.
         /// </summary>
         private bool _isNavigatingFromMenu;
+        /// <summary>
+        /// Set while MainFrame_Navigated moves the menu selection, so NavView_SelectionChanged
+        /// does not open the page just reached once more.
+        /// </summary>
+        private bool _isSyncingMenu;
 
         public MainWindow()
         {
@@ -107,6 +112,7 @@ namespace GeekMovies.Views
             }
 
             // Синхронизируем выбранный пункт меню с текущей страницей
+            _isSyncingMenu = true;
             if (e.SourcePageType == typeof(HomePage))
             {
                 NavView.SelectedItem = NavView.MenuItems[0];
@@ -131,6 +137,7 @@ namespace GeekMovies.Views
                 // так как их нет в меню навигации
                 NavView.SelectedItem = null;
             }
+            _isSyncingMenu = false;
 
             // Скрываем NavigationView и устанавливаем ширину Frame на 0 для IframePlayerPage
             if (e.SourcePageType == typeof(IframePlayerPage))
@@ -185,7 +192,7 @@ namespace GeekMovies.Views
         /// </summary>
         private async void NavView_SelectionChanged(NavigationView sender, NavigationViewSelectionChangedEventArgs args)
         {
-            if (args.SelectedItem is NavigationViewItem item)
+            if (args.SelectedItem is NavigationViewItem item && !_isSyncingMenu)
             {
                 string tag = item.Tag?.ToString();
 
@@ -241,6 +248,8 @@ namespace GeekMovies.Views
                         NavigateAndClearBackStack(typeof(SearchPage));
                         break;
                     case "updates":
+                        // No navigation follows, so the flag is taken back at once.
+                        _isNavigatingFromMenu = false;
                         await CheckForUpdatesManually();
                         break;
                     case "history":

@@ -23,6 +23,12 @@ public sealed partial class ActorMoviesPage : Page
     private ScrollViewer? _scrollViewer;
     private double _lastScrollOffset;
     private bool _isDataLoaded;
+    /// <summary>
+    /// Raised by each first-page load; a request that returns after a newer load has started drops
+    /// its result.
+    /// </summary>
+    private int _loadVersion;
+    private string _loadingActorId = "";
 
     public ActorMoviesPage()
     {
@@ -61,6 +67,9 @@ public sealed partial class ActorMoviesPage : Page
         _scrollViewer = FindScrollViewer(MoviesGridView);
         if (_scrollViewer is not null)
         {
+            // Loaded fires again on every return to the cached page, so the handler is removed
+            // first to keep a single subscription.
+            _scrollViewer.ViewChanged -= ScrollViewer_ViewChanged;
             _scrollViewer.ViewChanged += ScrollViewer_ViewChanged;
         }
     }
@@ -233,8 +242,11 @@ public sealed partial class ActorMoviesPage : Page
 
     private async Task LoadActorMoviesAsync()
     {
-        // Guards against a retry or navigation starting a second first-page load.
-        if (_isLoading) return;
+        // Guards against a retry or navigation starting a second first-page load of the same actor;
+        // a load of another actor replaces the running one.
+        if (_isLoading && _loadingActorId == _actorId) return;
+        var version = ++_loadVersion;
+        _loadingActorId = _actorId;
 
         try
         {
@@ -244,8 +256,10 @@ public sealed partial class ActorMoviesPage : Page
             // error panel.
             _movies.Clear();
             ShowLoading(true);
+            ErrorGrid.Visibility = Visibility.Collapsed;
 
             var response = await _apiService.GetActorMoviesAsync(_actorId, _currentPage);
+            if (version != _loadVersion) return;
 
             var movies = response.News.Select(n => n.ToUi()).ToList();
             foreach (var movie in movies)
@@ -265,11 +279,11 @@ public sealed partial class ActorMoviesPage : Page
         }
         catch (Exception ex)
         {
-            ShowError($"Ошибка загрузки: {ex.Message}");
+            if (version == _loadVersion) ShowError($"Ошибка загрузки: {ex.Message}");
         }
         finally
         {
-            _isLoading = false;
+            if (version == _loadVersion) _isLoading = false;
         }
     }
 
@@ -277,6 +291,7 @@ public sealed partial class ActorMoviesPage : Page
     {
         // Stops once the last known page has been loaded.
         if (_isLoadingNextPage || _currentPage >= _totalPages) return;
+        var version = _loadVersion;
 
         try
         {
@@ -287,6 +302,12 @@ public sealed partial class ActorMoviesPage : Page
             ShowPagingIndicator(true);
 
             var response = await _apiService.GetActorMoviesAsync(_actorId, _currentPage);
+            // A first-page load started meanwhile owns the list and the page counters now.
+            if (version != _loadVersion)
+            {
+                ShowPagingIndicator(false);
+                return;
+            }
 
             var movies = response.News.Select(n => n.ToUi()).ToList();
             foreach (var movie in movies)
@@ -313,7 +334,7 @@ public sealed partial class ActorMoviesPage : Page
         catch (Exception)
         {
             // Failures are silent here; only the page counter and indicator are restored.
-            _currentPage--;
+            if (version == _loadVersion) _currentPage--;
             ShowPagingIndicator(false);
         }
         finally

@@ -27,6 +27,12 @@ namespace GeekMovies.Views.Pages
         private ScrollViewer? _scrollViewer;
         private double _lastScrollOffset;
         private bool _isDataLoaded = false;
+        /// <summary>
+        /// Raised by each full load; a request that returns after a newer load has started drops
+        /// its result.
+        /// </summary>
+        private int _loadVersion;
+        private string _loadingParam = "";
 
         public CategoryPage()
         {
@@ -111,6 +117,9 @@ namespace GeekMovies.Views.Pages
             _scrollViewer = FindScrollViewer(MoviesGridView);
             if (_scrollViewer != null)
             {
+                // Loaded fires again on every return to the cached page, so the handler is removed
+                // first to keep a single subscription.
+                _scrollViewer.ViewChanged -= ScrollViewer_ViewChanged;
                 _scrollViewer.ViewChanged += ScrollViewer_ViewChanged;
             }
         }
@@ -297,9 +306,17 @@ namespace GeekMovies.Views.Pages
 
         private async Task LoadMoviesAsync(bool isNextPage = false)
         {
-            // A reload requested while another full load is running is ignored instead of queued,
-            // so a genre change made during a load does not start a second request.
-            if (_isLoading) return;
+            // With no genre chosen the parameter is the bare category id; otherwise it is
+            // "category,genre", for example category 2 with genre 7 gives "2,7".
+            string categoryParam = string.IsNullOrEmpty(_selectedGenre)
+                ? _categoryId.ToString()
+                : $"{_categoryId},{_selectedGenre}";
+
+            // A reload of the filter that is already loading is ignored, so it does not start a
+            // second request; a load for another genre or category replaces the running one.
+            if (_isLoading && _loadingParam == categoryParam) return;
+            var version = ++_loadVersion;
+            _loadingParam = categoryParam;
             
             try
             {
@@ -311,16 +328,12 @@ namespace GeekMovies.Views.Pages
                 {
                     _currentPage = 1;
                     ShowLoading(true);
+                    ErrorGrid.Visibility = Visibility.Collapsed;
                     _movies.Clear();
                 }
 
-                // With no genre chosen the parameter is the bare category id; otherwise it is
-                // "category,genre", for example category 2 with genre 7 gives "2,7".
-                string categoryParam = string.IsNullOrEmpty(_selectedGenre)
-                    ? _categoryId.ToString()
-                    : $"{_categoryId},{_selectedGenre}";
-
                 var response = await _apiService.GetCategoryAsync(categoryParam, _currentPage);
+                if (version != _loadVersion) return;
                 
                 var newMovies = response.News.Select(n => n.ToUi()).ToList();
                 
@@ -341,11 +354,11 @@ namespace GeekMovies.Views.Pages
             }
             catch (Exception ex)
             {
-                ShowError($"Ошибка загрузки: {ex.Message}");
+                if (version == _loadVersion) ShowError($"Ошибка загрузки: {ex.Message}");
             }
             finally
             {
-                _isLoading = false;
+                if (version == _loadVersion) _isLoading = false;
             }
         }
 
@@ -355,6 +368,7 @@ namespace GeekMovies.Views.Pages
             // starting at 1, nothing is requested until the first load has reported the real
             // count.
             if (_isLoadingNextPage || _currentPage >= _totalPages) return;
+            var version = _loadVersion;
 
             try
             {
@@ -371,6 +385,12 @@ namespace GeekMovies.Views.Pages
                     : $"{_categoryId},{_selectedGenre}";
 
                 var response = await _apiService.GetCategoryAsync(categoryParam, _currentPage);
+                // A full load started meanwhile owns the list and the page counters now.
+                if (version != _loadVersion)
+                {
+                    ShowPagingIndicator(false);
+                    return;
+                }
                 var newMovies = response.News.Select(n => n.ToUi()).ToList();
                 
                 foreach (var movie in newMovies)
@@ -400,7 +420,7 @@ namespace GeekMovies.Views.Pages
             catch (Exception)
             {
                 // On failure the error is not shown; only the paging spinner is hidden.
-                _currentPage--;
+                if (version == _loadVersion) _currentPage--;
                 ShowPagingIndicator(false);
             }
             finally

@@ -235,6 +235,9 @@ namespace GeekMovies.Views.Pages
                 // Reversing the service's order shows newest first, assuming the service returns
                 // the oldest first.
                 var reversed = favorites.AsEnumerable().Reverse().ToList();
+                // Cleared again after the awaits, so a load that overlapped another one replaces
+                // the items instead of adding to them.
+                _favorites.Clear();
                 foreach (var movie in reversed)
                     _favorites.Add(movie);
 

@@ -42,6 +42,9 @@ namespace GeekMovies.Views.Pages
 
                 var movies = await _historyService.GetHistoryMoviesAsync();
 
+                // Cleared again after the await, so a load that overlapped another one replaces
+                // the items instead of adding to them.
+                _historyMovies.Clear();
                 foreach (var movie in movies)
                 {
                     _historyMovies.Add(movie);
@@ -96,10 +99,15 @@ namespace GeekMovies.Views.Pages
             var result = await dialog.ShowAsync();
             if (result == ContentDialogResult.Primary)
             {
-                // An exception thrown while clearing is not caught here, unlike failures inside
-                // LoadHistoryAsync.
-                await _historyService.ClearHistoryAsync();
-                await LoadHistoryAsync();
+                try
+                {
+                    await _historyService.ClearHistoryAsync();
+                    await LoadHistoryAsync();
+                }
+                catch (Exception ex)
+                {
+                    ShowError($"Ошибка очистки истории: {ex.Message}");
+                }
             }
         }
 

@@ -42,6 +42,7 @@ public sealed partial class HomePage : Page
             _isLoading = true;
             _movies.Clear();
             ShowLoading(true);
+            ErrorGrid.Visibility = Visibility.Collapsed;
 
             var response = await _apiService.GetMainAsync();
             foreach (var movie in response.News.Select(n => n.ToUi()))

@@ -23,6 +23,11 @@ public sealed partial class SearchPage : Page
     private bool _isLoadingNextPage = false;
     private ScrollViewer? _scrollViewer;
     private double _lastScrollOffset = 0;
+    /// <summary>
+    /// Raised by each search; a request that returns after a newer search has started drops its
+    /// result.
+    /// </summary>
+    private int _searchVersion;
 
     public SearchPage()
     {
@@ -43,6 +48,9 @@ public sealed partial class SearchPage : Page
         _scrollViewer = FindScrollViewer(ResultsGridView);
         if (_scrollViewer != null)
         {
+            // Loaded fires again on every return to the cached page, so the handler is removed
+            // first to keep a single subscription.
+            _scrollViewer.ViewChanged -= ScrollViewer_ViewChanged;
             _scrollViewer.ViewChanged += ScrollViewer_ViewChanged;
         }
     }
@@ -223,6 +231,7 @@ public sealed partial class SearchPage : Page
         var query = SearchBox.Text.Trim();
         // A blank or whitespace-only query does nothing and keeps the previous results.
         if (string.IsNullOrEmpty(query)) return;
+        var version = ++_searchVersion;
 
         try
         {
@@ -235,6 +244,7 @@ public sealed partial class SearchPage : Page
             _searchResults.Clear();
 
             var response = await _apiService.SearchAsync(query, _currentPage);
+            if (version != _searchVersion) return;
             foreach (var movie in response.News.Select(n => n.ToUi()).ToList())
                 _searchResults.Add(movie);
             _totalPages = response.Pagination.TotalPages;
@@ -257,6 +267,7 @@ public sealed partial class SearchPage : Page
         }
         catch (Exception ex)
         {
+            if (version != _searchVersion) return;
             ShowLoading(false);
             await ShowErrorDialog($"Ошибка поиска: {ex.Message}");
         }
@@ -268,6 +279,7 @@ public sealed partial class SearchPage : Page
         // reached, or when no search has run yet.
         if (_isLoadingNextPage || _currentPage >= _totalPages || string.IsNullOrEmpty(_currentQuery))
             return;
+        var version = _searchVersion;
 
         try
         {
@@ -277,6 +289,12 @@ public sealed partial class SearchPage : Page
             ShowPagingIndicator(true);
 
             var response = await _apiService.SearchAsync(_currentQuery, _currentPage);
+            // A search started meanwhile owns the results and the page counters now.
+            if (version != _searchVersion)
+            {
+                ShowPagingIndicator(false);
+                return;
+            }
             foreach (var movie in response.News.Select(n => n.ToUi()).ToList())
                 _searchResults.Add(movie);
             _totalPages = response.Pagination.TotalPages;
@@ -303,7 +321,7 @@ public sealed partial class SearchPage : Page
         {
             // Rolls back the early increment so the same page is requested again on the next
             // scroll. Failures here are silent, unlike PerformSearchAsync, which shows a dialog.
-            _currentPage--;
+            if (version == _searchVersion) _currentPage--;
             ShowPagingIndicator(false);
         }
         finally
