@@ -36,7 +36,7 @@ namespace GeekMovies.Views
             InitializeComponent();
 
             // Устанавливаем версию приложения
-            VersionText.Text = "Версия: 1.0.5";
+            VersionText.Text = $"Версия: {VersionInfo.CurrentVersion}";
 
             // Устанавливаем иконку окна
             try
