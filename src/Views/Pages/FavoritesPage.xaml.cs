@@ -196,8 +196,7 @@ namespace GeekMovies.Views.Pages
 
         private async void ScrollViewer_ViewChanged(object? sender, ScrollViewerViewChangedEventArgs e)
         {
-            // _isLoadingNextPage is never set in the shown code, so only the null check guards
-            // here.
+            // _isLoadingNextPage is never set on this page, so only the null check guards here.
             if (_scrollViewer == null || _isLoadingNextPage)
                 return;
 

@@ -16,7 +16,7 @@ namespace GeekMovies.Views.Pages
         public HistoryPage()
         {
             this.InitializeComponent();
-            // Cast fails at construction if HistoryService is not registered in App.Services.
+            // Null if HistoryService is not registered in App.Services.
             _historyService = (HistoryService)App.Services.GetService(typeof(HistoryService));
             this.Loaded += HistoryPage_Loaded;
         }
