@@ -107,6 +107,9 @@ public sealed partial class IframePlayerPage : Page
         catch (Exception)
         {
             // Игнорируем ошибки, так как может быть закрыта страница быстро
+            // If the page is still open, activity keeps bringing the exit button back, so full
+            // screen can still be left.
+            if (!_isExiting) _activityTimer?.Start();
         }
     }
 
